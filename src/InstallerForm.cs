@@ -323,7 +323,7 @@ internal sealed class InstallerForm : Form {
         _detail.MouseDown += DragWindow;
         // Every button click is ignored while an install or resume process is running. The web
         // actions apply the same guards.
-        _retry.Click += delegate { if (_installProcess == null && _lastScript.Length > 0) { StartInstall(_lastScript); } };
+        _retry.Click += delegate { if (_installProcess == null && (_lastScript.Length > 0 || _observerOnly && _failureRecovery != null)) { StartInstall(_lastScript); } };
         _open.Click += delegate { if (_installProcess == null) { OpenInstalled(); } };
         _close.Click += delegate { if (_installProcess == null) { Finish(1223); } };
         _install.Click += delegate { if (_installProcess == null && _chooseLocation && _lastScript.Length > 0) { ConfirmLocation(); } };
@@ -391,7 +391,7 @@ internal sealed class InstallerForm : Form {
                 return;
             }
             string action = Convert.ToString(raw, CultureInfo.InvariantCulture);
-            if (action == "retry" && _installProcess == null && _lastScript.Length > 0) {
+            if (action == "retry" && _installProcess == null && (_lastScript.Length > 0 || _observerOnly && _failureRecovery != null)) {
                 StartInstall(_lastScript);
             } else if (action == "open" && _installProcess == null) {
                 OpenInstalled();

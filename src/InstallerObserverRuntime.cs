@@ -41,7 +41,7 @@ static class InstallerObserverRuntime
         // observer looks for it.
         File.WriteAllText(Path.Combine(state, "startup.json"), new JavaScriptSerializer().Serialize(new {
             handoff = handoff, window = window,
-            paintedAtMs = (paintedAt - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds
+            paintedAtEpochMs = (paintedAt - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds
         }));
         var arguments = new List<string> { "--serve", "--state-dir", state, "--ui", paths["ui"], "--data-root", installRoot,
             "--language", language, "--mode", mode, "--launcher-directory", launcherDirectory, "--data-root-env", rootVariable, "--disk-name", diskName };
