@@ -89,7 +89,13 @@ sealed class App : IDisposable {
     internal App(params string[] args) : this(null, args) { }
 
     internal App(System.Globalization.CultureInfo culture, params string[] args) {
-        _thread = new Thread(() => { _code = (int)typeof(InstallerForm).Assembly.EntryPoint.Invoke(null, new object[] { args }); });
+        _thread = new Thread(() => {
+            // Mono's Windows Forms gives a thread its message queue on first use, and a timer
+            // started on a thread without one waits for some window's activation: a hidden
+            // observer's poll would never run. In a process of its own the main thread has one.
+            Application.DoEvents();
+            _code = (int)typeof(InstallerForm).Assembly.EntryPoint.Invoke(null, new object[] { args });
+        });
         if (culture != null) _thread.CurrentUICulture = culture;
         _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
