@@ -115,6 +115,12 @@ public class HandoffTests {
                 app.Press("Try again");
                 App.Wait(() => File.ReadAllLines(dir["entry.log"]).Length == 2);
                 Assert.Equal(resumed, File.ReadAllLines(dir["entry.log"])[1]);
+                // Close is ignored until the observer has seen the resume end.
+                App.Wait(() => {
+                    app.Read(f => { f.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Visible && b.Text == "Close").PerformClick(); return 0; });
+                    return File.Exists(dir["observer/result"]);
+                });
+                Assert.Equal("1223", File.ReadAllText(dir["observer/result"]));
             }
         }
     }

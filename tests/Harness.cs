@@ -98,6 +98,7 @@ sealed class App : IDisposable {
         });
         if (culture != null) _thread.CurrentUICulture = culture;
         _thread.SetApartmentState(ApartmentState.STA);
+        _thread.IsBackground = true;
         _thread.Start();
     }
 
@@ -146,10 +147,14 @@ sealed class App : IDisposable {
         return _code;
     }
 
+    /// <summary>
+    /// Closes what is left open. An observer's loop has no main form, and Mono posts its quit to
+    /// the process's first window thread, so after its window has closed its thread stays parked.
+    /// </summary>
     public void Dispose() {
         if (_thread.IsAlive) {
             Read(f => { Application.ExitThread(); return 0; });
-            _thread.Join(10000);
+            _thread.Join(2000);
         }
     }
 }
