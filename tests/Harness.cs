@@ -48,7 +48,6 @@ sealed class Scratch : IDisposable {
 
     internal Process Start(string file, params string[] args) {
         var info = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false };
-        info.WorkingDirectory = Environment.CurrentDirectory;
         Process process = Process.Start(info);
         _started.Add(process);
         return process;
