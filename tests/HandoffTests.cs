@@ -116,10 +116,7 @@ public class HandoffTests {
                 App.Wait(() => File.ReadAllLines(dir["entry.log"]).Length == 2);
                 Assert.Equal(resumed, File.ReadAllLines(dir["entry.log"])[1]);
                 // Close is ignored until the observer has seen the resume end.
-                App.Wait(() => {
-                    app.Read(f => { f.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Visible && b.Text == "Close").PerformClick(); return 0; });
-                    return File.Exists(dir["observer/result"]);
-                });
+                App.Wait(() => { app.Press("Close"); return File.Exists(dir["observer/result"]); });
                 Assert.Equal("1223", File.ReadAllText(dir["observer/result"]));
             }
         }
@@ -127,9 +124,9 @@ public class HandoffTests {
 
     [Fact]
     public void OnlyTheProductsOwnStatusDecidesTheStartup() {
+        int pid = Process.GetCurrentProcess().Id;
         using (var dir = new Scratch())
-        using (var handoff = new InstallerStartupHandoff(Descriptor(dir, Process.GetCurrentProcess().Id, DateTime.UtcNow.AddMinutes(1)))) {
-            int pid = Process.GetCurrentProcess().Id;
+        using (var handoff = new InstallerStartupHandoff(Descriptor(dir, pid, DateTime.UtcNow.AddMinutes(1)))) {
             foreach (var foreign in new[] { new object[] { pid + 1, "r1", "n1" }, new object[] { pid, "r2", "n1" }, new object[] { pid, "r1", "n2" } }) {
                 Status(dir, (int)foreign[0], (string)foreign[1], (string)foreign[2], "ready");
                 Assert.Equal("pending", handoff.Observe());
