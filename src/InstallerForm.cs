@@ -821,9 +821,9 @@ internal sealed class InstallerForm : Form {
             _lastProgress = string.Empty;
             ProcessStartInfo start = new ProcessStartInfo();
             start.FileName = Convert.ToString(recovery["nodePath"]);
-            // _dataRoot is placed inside the quotes as-is.
-            start.Arguments = "\"" + Convert.ToString(recovery["entryPath"])
-                + "\" resume-installer-startup --install-root \"" + _dataRoot + "\"";
+            // Quoted as the observer's arguments are, so a trailing backslash in _dataRoot survives.
+            start.Arguments = InstallerObserverRuntime.Quote(Convert.ToString(recovery["entryPath"]))
+                + " resume-installer-startup --install-root " + InstallerObserverRuntime.Quote(_dataRoot);
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
             start.EnvironmentVariables["M7BOK_INSTALLER_PROGRESS_FILE"] = progress;

@@ -69,7 +69,7 @@ static class InstallerObserverRuntime
     }
 
     // Quotes one argument so that backslashes before quotes survive Windows command-line parsing.
-    static string Quote(string value)
+    internal static string Quote(string value)
     {
         var quoted = new StringBuilder("\"");
         int slashes = 0;

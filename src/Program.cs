@@ -339,8 +339,9 @@ internal sealed class Options
 
     private static string Quote(string value)
     {
-        // Every token is wrapped in quotes, and embedded quotes are backslash-escaped.
-        return "\"" + value.Replace("\"", "\\\"") + "\"";
+        // Every token is wrapped in quotes, as the observer's arguments are, so that backslashes
+        // before a quote or at the end survive.
+        return InstallerObserverRuntime.Quote(value);
     }
 }
 

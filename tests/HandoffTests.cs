@@ -101,8 +101,9 @@ public class HandoffTests {
             dir.Write("observer/startup.json", Json.Serialize(new {
                 handoff = descriptor, paintedAtEpochMs = EpochMs(DateTime.UtcNow),
                 window = new { noActivate = false, left = 10, top = 20, width = 560, height = 440 } }));
-            string resumed = "resume-installer-startup --install-root " + dir["root"];
-            using (var app = new App("--serve", "--state-dir", dir["observer"], "--ui", dir["none.html"], "--data-root", dir["root"],
+            // A root given with a trailing backslash reaches the resume whole.
+            string resumed = "resume-installer-startup --install-root " + dir["root"] + "\\";
+            using (var app = new App("--serve", "--state-dir", dir["observer"], "--ui", dir["none.html"], "--data-root", dir["root"] + "\\",
                 "--language", "en", "--mode", "install", "--launcher-directory", "app", "--data-root-env", dir.Var, "--disk-name", dir.Name)) {
                 App.Wait(() => File.Exists(dir["observer/observer-ready"]));
                 Assert.False(app.Read(f => f.Visible));
