@@ -76,18 +76,20 @@ internal static class Program
         info.CreateNoWindow = false;
         info.WorkingDirectory = Path.GetDirectoryName(Application.ExecutablePath);
 
-        Process process = Process.Start(info);
-        string readyPath = Path.Combine(stateDir, "ready");
-        // There is no timeout. The loop ends only when the ready file appears or the child exits,
-        // checking every 50 ms.
-        while (!File.Exists(readyPath))
+        using (Process process = Process.Start(info))
         {
-            if (process.WaitForExit(50))
+            string readyPath = Path.Combine(stateDir, "ready");
+            // There is no timeout. The loop ends only when the ready file appears or the child
+            // exits, checking every 50 ms.
+            while (!File.Exists(readyPath))
             {
-                // A child that exits before writing the ready file has failed, so an exit code of
-                // 0 is turned into 1. The caller then never sees success without the window having
-                // signalled ready.
-                return process.ExitCode == 0 ? 1 : process.ExitCode;
+                if (process.WaitForExit(50))
+                {
+                    // A child that exits before writing the ready file has failed, so an exit code
+                    // of 0 is turned into 1. The caller then never sees success without the window
+                    // having signalled ready.
+                    return process.ExitCode == 0 ? 1 : process.ExitCode;
+                }
             }
         }
         return 0;
