@@ -119,8 +119,11 @@ internal static class Program
                     catch (ArgumentException)
                     {
                         // A pid in server.pid whose process no longer exists means the server is
-                        // gone, so the request fails.
-                        return 1;
+                        // gone. The request fails unless it wrote its result before it went.
+                        if (!File.Exists(resultPath))
+                        {
+                            return 1;
+                        }
                     }
                 }
             }

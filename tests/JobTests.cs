@@ -52,6 +52,14 @@ public class JobTests {
             // The window named in server.pid is gone now, and no result comes.
             File.Delete(Path.Combine(dir.State, "result"));
             Assert.Equal(1, dir.Run("--install", "--state-dir", dir.State, "--script", script));
+            // A window that wrote its result and ended before its pid was first read still gives
+            // that result: server.pid is a pipe here, and the result appears while it is read.
+            string pidPath = Path.Combine(dir.State, "server.pid"), pid = File.ReadAllText(pidPath).Trim();
+            File.Delete(pidPath);
+            dir.Sh("mkfifo '" + pidPath + "'");
+            dir.Start("/bin/sh", "-c", "exec 3>'" + pidPath + "'; echo 0 > '" + Path.Combine(dir.State, "result") + "'; echo "
+                + pid + " >&3; rm '" + pidPath + "'; echo " + pid + " > '" + pidPath + "'");
+            Assert.Equal(0, dir.Run("--install", "--state-dir", dir.State, "--script", script));
         }
     }
 
