@@ -751,14 +751,15 @@ internal sealed class InstallerForm : Form {
         _poll.Interval = 500;
         var window = (System.Collections.Generic.Dictionary<string, object>)values["window"];
         StartPosition = FormStartPosition.Manual;
+        // Reading Handle forces the window handle to be created, so WndProc can receive the show
+        // message while the window stays hidden. It comes before the bounds: they were measured at
+        // the first window's DPI already, and creating the handle scales and recentres the window.
+        IntPtr ignored = Handle;
         Bounds = new Rectangle(
             Convert.ToInt32(window["left"]),
             Convert.ToInt32(window["top"]),
             Convert.ToInt32(window["width"]),
             Convert.ToInt32(window["height"]));
-        // Reading Handle forces the window handle to be created, so WndProc can receive the show
-        // message while the window stays hidden.
-        IntPtr ignored = Handle;
         // observer-ready carries this process id and tells the launching worker the observer is
         // up.
         File.WriteAllText(Path.Combine(_stateDir, "observer-ready"),
