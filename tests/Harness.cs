@@ -47,7 +47,7 @@ sealed class Scratch : IDisposable {
     }
 
     internal Process Start(string file, params string[] args) {
-        var info = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false };
+        var info = new ProcessStartInfo(file, string.Join(" ", args.Select(InstallerObserverRuntime.Quote))) { UseShellExecute = false };
         Process process = Process.Start(info);
         _started.Add(process);
         return process;

@@ -23,9 +23,8 @@ public class JobTests {
             dir.Write("state/result", "0");
             dir.Write("state/install-request", dir["old.sh"]);
             try {
-                // A value that ends in a backslash reaches the window whole; the harness's plain
-                // quotes need it doubled to hand on app\.
-                Assert.Equal(0, dir.Run(dir.Command("--start", "--launcher-directory", @"app\\")));
+                // A value that ends in a backslash reaches the window whole.
+                Assert.Equal(0, dir.Run(dir.Command("--start", "--launcher-directory", @"app\")));
                 Assert.True(File.Exists(Path.Combine(dir.State, "ready")));
                 Assert.False(File.Exists(Path.Combine(dir.State, "result")));
                 Assert.False(File.Exists(Path.Combine(dir.State, "install-request")));
