@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -103,8 +104,8 @@ internal sealed class InstallerForm : Form {
     /// Recovery data from the handoff descriptor, used to relaunch a failed startup via
     /// ResumeFailedStartup.
     /// </summary>
-    private System.Collections.Generic.Dictionary<string, object> _failureRecovery;
-    private System.Collections.Generic.Dictionary<string, object> _startupDescriptor;
+    private Dictionary<string, object> _failureRecovery;
+    private Dictionary<string, object> _startupDescriptor;
 
     internal InstallerForm(
         string stateDir,
@@ -383,7 +384,7 @@ internal sealed class InstallerForm : Form {
 
     private void WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs args) {
         try {
-            var values = _json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(args.WebMessageAsJson);
+            var values = _json.Deserialize<Dictionary<string, object>>(args.WebMessageAsJson);
             object raw;
             // Messages without an action are dropped. Unknown actions and actions whose guard
             // fails are also ignored.
@@ -663,10 +664,10 @@ internal sealed class InstallerForm : Form {
         // The first state with a handoff object starts watching the app's startup. Later handoff
         // objects are ignored until the flag is reset.
         if (!_startupHandedOff) {
-            var values = _json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(state);
+            var values = _json.Deserialize<Dictionary<string, object>>(state);
             object handoffValue;
             if (values.TryGetValue("handoff", out handoffValue)) {
-                _startupDescriptor = (System.Collections.Generic.Dictionary<string, object>)handoffValue;
+                _startupDescriptor = (Dictionary<string, object>)handoffValue;
                 _startupHandoff = new InstallerStartupHandoff(_startupDescriptor);
                 _failureRecovery = _startupHandoff.Recovery;
                 _startupHandedOff = true;
@@ -716,7 +717,7 @@ internal sealed class InstallerForm : Form {
         } else if (result != "ready" && result != "failed") {
             TransferStartupObservation();
         } else if (_installProcess == null) {
-            System.Collections.Generic.Dictionary<string, object> recovery =
+            Dictionary<string, object> recovery =
                 _startupHandoff.Recovery;
             _startupHandoff.Dispose();
             _startupHandoff = null;
@@ -737,19 +738,19 @@ internal sealed class InstallerForm : Form {
     /// </summary>
     internal void InitializeStartupObservation() {
         string text = File.ReadAllText(Path.Combine(_stateDir, "startup.json"));
-        var values = _json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(text);
+        var values = _json.Deserialize<Dictionary<string, object>>(text);
         _observerOnly = true;
         _released = true;
         _startupHandedOff = true;
         _fallbackRevealed = true;
-        _startupDescriptor = (System.Collections.Generic.Dictionary<string, object>)values["handoff"];
+        _startupDescriptor = (Dictionary<string, object>)values["handoff"];
         _startupHandoff = new InstallerStartupHandoff(_startupDescriptor);
         // paintedAtEpochMs is converted from Unix milliseconds to a UTC DateTime.
         _startupHandoff.RestorePaint(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)
             .AddMilliseconds(Convert.ToDouble(values["paintedAtEpochMs"])));
         _failureRecovery = _startupHandoff.Recovery;
         _poll.Interval = 500;
-        var window = (System.Collections.Generic.Dictionary<string, object>)values["window"];
+        var window = (Dictionary<string, object>)values["window"];
         StartPosition = FormStartPosition.Manual;
         // Reading Handle forces the window handle to be created, so WndProc can receive the show
         // message while the window stays hidden. It comes before the bounds: they were measured at
@@ -788,7 +789,7 @@ internal sealed class InstallerForm : Form {
                 _launcherDirectory,
                 _rootVariable,
                 _diskName,
-                new System.Collections.Generic.Dictionary<string, object> {
+                new Dictionary<string, object> {
                     { "noActivate", _noActivate },
                     { "left", Left },
                     { "top", Top },
@@ -810,7 +811,7 @@ internal sealed class InstallerForm : Form {
     }
 
     private void ResumeFailedStartup(
-        System.Collections.Generic.Dictionary<string, object> recovery) {
+        Dictionary<string, object> recovery) {
         try {
             string progress = Path.Combine(_stateDir, "progress.json");
             if (File.Exists(progress)) {
@@ -868,7 +869,7 @@ internal sealed class InstallerForm : Form {
 
     private void ApplyFallback(string state) {
         try {
-            var values = _json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(state);
+            var values = _json.Deserialize<Dictionary<string, object>>(state);
             string stage = Convert.ToString(values["stage"], CultureInfo.InvariantCulture);
             bool english = _language == "en";
             _title.Text = _mode == "update"
@@ -887,11 +888,11 @@ internal sealed class InstallerForm : Form {
                 object detail;
                 object error;
                 // Any error object overrides the stage text and shows its message.
-                if (values.TryGetValue("error", out error) && error is System.Collections.Generic.Dictionary<string, object>) {
+                if (values.TryGetValue("error", out error) && error is Dictionary<string, object>) {
                     _title.Text = _mode == "update"
                         ? (english ? "Couldn’t update m7bok" : "تعذّر تحديث محبوك")
                         : (english ? "Couldn’t install m7bok" : "تعذّر تثبيت محبوك");
-                    var errorValues = (System.Collections.Generic.Dictionary<string, object>)error;
+                    var errorValues = (Dictionary<string, object>)error;
                     _detail.Text = Convert.ToString(errorValues["message"], CultureInfo.InvariantCulture);
                 } else {
                     _detail.Text = values.TryGetValue("detail", out detail)
