@@ -964,7 +964,7 @@ internal sealed class InstallerForm : Form {
     }
 
     private string ErrorState() {
-        string english = _language == "en"
+        string message = _language == "en"
             ? "Couldn’t finish installing m7bok. Your data wasn’t deleted. Try again."
             : "تعذّر إكمال تثبيت محبوك. لم تُحذف بياناتك. حاول مجدداً.";
         return _json.Serialize(new {
@@ -973,7 +973,7 @@ internal sealed class InstallerForm : Form {
             percent = (int?)null,
             error = new {
                 code = "installer_failed",
-                message = english
+                message = message
             }
         });
     }
