@@ -29,8 +29,8 @@ static class InstallerObserverRuntime
 
     internal static Process Start(string installRoot, Dictionary<string, object> handoff, DateTime paintedAt, string language, string mode, string launcherDirectory, string rootVariable, string diskName, Dictionary<string, object> window)
     {
-        var request = (Dictionary<string, object>)handoff["recovery"];
-        var paths = Resolve(installRoot, Convert.ToString(request["nodePath"]));
+        var recovery = (Dictionary<string, object>)handoff["recovery"];
+        var paths = Resolve(installRoot, Convert.ToString(recovery["nodePath"]));
         string state = paths["state"];
         Directory.CreateDirectory(state);
         // Markers from an earlier run are removed first, so the wait below cannot see an old
