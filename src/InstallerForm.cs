@@ -755,7 +755,7 @@ internal sealed class InstallerForm : Form {
         // Reading Handle forces the window handle to be created, so WndProc can receive the show
         // message while the window stays hidden. It comes before the bounds: they were measured at
         // the first window's DPI already, and creating the handle scales and recentres the window.
-        IntPtr ignored = Handle;
+        _ = Handle;
         Bounds = new Rectangle(
             Convert.ToInt32(window["left"]),
             Convert.ToInt32(window["top"]),

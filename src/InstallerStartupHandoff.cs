@@ -51,7 +51,7 @@ sealed class InstallerStartupHandoff : IDisposable
             _product = Process.GetProcessById(_pid);
             // Reading Handle opens a handle to the process, so HasExited keeps referring to this
             // process even if its id is reused later.
-            IntPtr pin = _product.Handle;
+            _ = _product.Handle;
         }
         catch (ArgumentException)
         {
